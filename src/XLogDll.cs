@@ -4,6 +4,8 @@ using AOT;
 
 namespace IxvaRia.XLog
 {
+    internal delegate void UnityCallbackHandler(IntPtr msg);
+
     public class XLogDll
     {
         /// <summary>
