@@ -23,6 +23,7 @@ namespace IxvaRia.XLog
             if (_instance != null) return;
             Mono.Initialize();
             Mono.RegisterCreateXlogCallback(onCreateXlog);
+            Mono.SetUnityDebugLogToNativeHandler(Debug.Log);
             if (savePath == null)
             {
                 savePath = Application.persistentDataPath + "/XlogFile";

@@ -9,11 +9,15 @@ namespace IxvaRia.XLog
     public class XLogDll
     {
         /// <summary>
-        /// Held statically because the native side stores only a function pointer to the static
-        /// OnUnityDebug. The managed delegate is reached through this field.
+        /// The managed target that the static OnUnityDebug hands native messages to.
         /// </summary>
         private static Action<string> _unityDebugCallback;
         private static Action<string> _createXlogCallback;
+
+        // The native side holds function pointers into these delegates, so they are kept here;
+        // a collected one would leave it calling freed code.
+        private static UnityCallbackHandler _unityDebugHandler;
+        private static UnityCallbackHandler _createXlogHandler;
 
 
         [DllImport("xlog")]
@@ -52,6 +56,7 @@ namespace IxvaRia.XLog
 
         private static void XLog_SetUnityDebugCallback(UnityCallbackHandler handler)
         {
+            _unityDebugHandler = handler;
             RegisterDebugCallback(Marshal.GetFunctionPointerForDelegate(handler));
         }
 
@@ -73,6 +78,7 @@ namespace IxvaRia.XLog
 
         private static void XLog_SetCreateXlogCallback(UnityCallbackHandler handler)
         {
+            _createXlogHandler = handler;
             RegisterCreateXlogCallback(Marshal.GetFunctionPointerForDelegate(handler));
         }
 

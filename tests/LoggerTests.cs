@@ -122,6 +122,46 @@ namespace IxvaRia.XLog.Tests
             AssertHeldUntil(Engine.RunFrame, Application.Quit);
         }
 
+        [Fact]
+        public void NativeDebugMessageReachesTheConsoleOnTheNextFrame()
+        {
+            var blocked = Path.Combine(FilePath, "sub");
+            var messages = new List<(string, LogType)>();
+            Application.LogCallback handler = (condition, stackTrace, type) => messages.Add((condition, type));
+            Application.logMessageReceived += handler;
+            try
+            {
+                XLogDll.XLog_initialization(blocked, "test", true, false);
+                Assert.Empty(messages);
+                Engine.RunFrame();
+                Assert.Contains(messages, m => m.Item1.Contains(blocked) && m.Item2 == LogType.Log);
+            }
+            finally
+            {
+                Application.logMessageReceived -= handler;
+                XLogDll.XLog_initialization(Dir, "test", true, false);
+            }
+        }
+
+        [Fact]
+        public void CreateCallbackSurvivesGarbageCollection()
+        {
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            GC.Collect();
+            var newDir = Dir + "-gc";
+            try
+            {
+                XLogDll.XLog_initialization(newDir, "test", true, false);
+                Engine.RunFrame();
+                Assert.Contains(Path.Combine(newDir, Path.GetFileName(FilePath)), Created);
+            }
+            finally
+            {
+                XLogDll.XLog_initialization(Dir, "test", true, false);
+            }
+        }
+
         private static void AssertHeldUntil(Action keeping, Action flushing)
         {
             var entry = "held-" + Guid.NewGuid();
