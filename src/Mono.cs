@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using UnityEngine;
 
 namespace IxvaRia.XLog
@@ -12,8 +12,8 @@ namespace IxvaRia.XLog
     {
         private const string GameObjectName = "PublicXLog";
 
-        private static readonly Queue<string> _unityDebugLogQueue = new Queue<string>();
-        private static readonly Queue<string> _onCreateXlogQueue = new Queue<string>();
+        private static readonly ConcurrentQueue<string> _unityDebugLogQueue = new ConcurrentQueue<string>();
+        private static readonly ConcurrentQueue<string> _onCreateXlogQueue = new ConcurrentQueue<string>();
         private static Action<string> _unityDebugLogCallback = null;
         private static Action<string> _createXlogCallback = null;
 
@@ -44,14 +44,14 @@ namespace IxvaRia.XLog
         {
             // Draining happens once per frame. Messages queued before the first Update are
             // delivered late, not lost.
-            while (_unityDebugLogQueue.Count > 0)
+            while (_unityDebugLogQueue.TryDequeue(out var msg))
             {
-                _unityDebugLogCallback?.Invoke(_unityDebugLogQueue.Dequeue());
+                _unityDebugLogCallback?.Invoke(msg);
             }
 
-            while (_onCreateXlogQueue.Count > 0)
+            while (_onCreateXlogQueue.TryDequeue(out var path))
             {
-                _createXlogCallback?.Invoke(_onCreateXlogQueue.Dequeue());
+                _createXlogCallback?.Invoke(path);
             }
         }
 

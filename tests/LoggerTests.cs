@@ -129,6 +129,9 @@ namespace IxvaRia.XLog.Tests
             var messages = new List<(string, LogType)>();
             Application.LogCallback handler = (condition, stackTrace, type) => messages.Add((condition, type));
             Application.logMessageReceived += handler;
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            GC.Collect();
             try
             {
                 XLogDll.XLog_initialization(blocked, "test", true, false);
